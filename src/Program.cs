@@ -26,6 +26,7 @@ namespace QuickLaunch
         private volatile bool isReloading;
         private volatile bool reloadPending;
         private volatile bool menuOpen;
+        private DateTime menuClosedByClickAt;
 
         [STAThread]
         private static void Main()
@@ -73,7 +74,14 @@ namespace QuickLaunch
             };
             // Both events clear the flag, because auto-close and explicit Close may raise either
             // one. A stale true would make the next tray click only close an already closed menu.
-            contextMenu.Closing += (_, _) => menuOpen = false;
+            contextMenu.Closing += (_, e) =>
+            {
+                menuOpen = false;
+                // A click on the tray icon closes the open menu as AppClicked before the icon's
+                // MouseUp arrives, so that MouseUp has to know it belongs to the closing click.
+                if (e.CloseReason == ToolStripDropDownCloseReason.AppClicked)
+                    menuClosedByClickAt = DateTime.UtcNow;
+            };
             contextMenu.Closed += (_, _) => menuOpen = false;
 
             // Placeholder — plné menu se naplní z ReloadMenuAsync na pozadí.
@@ -97,7 +105,8 @@ namespace QuickLaunch
         {
             try
             {
-                var updateService = new UpdateService("https://updates.example/sw/quicklaunch/update.php");
+                var updateService = new UpdateService(
+                    Environment.GetEnvironmentVariable("QUICKLAUNCH_UPDATE_URL") ?? "https://updates.example/sw/quicklaunch/update.php");
                 var result = await updateService.CheckAsync();
                 if (!result.UpdateAvailable || result.Manifest == null)
                     return;
@@ -218,6 +227,9 @@ namespace QuickLaunch
                 return;
 
             // Opakované kliknutí na ikonu otevřené menu zavře.
+            if (DateTime.UtcNow - menuClosedByClickAt < TimeSpan.FromMilliseconds(SystemInformation.DoubleClickTime))
+                return;
+
             if (menuOpen)
             {
                 contextMenu.Close();
