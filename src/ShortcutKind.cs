@@ -1,0 +1,9 @@
+namespace QuickLaunch
+{
+    internal enum ShortcutKind
+    {
+        ShellLink,
+        InternetShortcut,
+        FileSystemItem
+    }
+}
