@@ -133,7 +133,8 @@ namespace QuickLaunch
                     // The application exits right after launching the updater, presumably so that
                     // its files can be replaced.
                     updateService.StartUpdater(result.Manifest);
-                    Application.Exit();
+                    // The same exit as "Ukončit program": a NotifyIcon left undisposed outlives the UI.
+                    OnExitClick(this, EventArgs.Empty);
                 });
             }
             catch
