@@ -15,7 +15,7 @@ namespace QuickLaunch
     {
         private const string FolderIconLocation = @"%SystemRoot%\System32\shell32.dll,3";
 
-        private static readonly Dictionary<string, Icon> Cache = new Dictionary<string, Icon>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, Icon> Cache = new Dictionary<string, Icon>(StringComparer.Ordinal);
 
         public static Icon GetFolderIcon()
         {
