@@ -46,18 +46,9 @@ namespace QuickLaunch.Tests
             var done = new ManualResetEventSlim();
             UiThread.Add(() =>
             {
-                string previousDirectory = Environment.CurrentDirectory;
-                Environment.CurrentDirectory = NewFolder();
-                if (settingsFolder != null)
-                    File.WriteAllText("settings.txt", settingsFolder);
-
-                var app = new TrayApp(new Program());
                 try
                 {
-                    beforeStart?.Invoke();
-                    app.Call("Initialize");
-                    app.WaitFor(() => app.Texts().FirstOrDefault() == "Ukončit program");
-                    body(app);
+                    RunHere(settingsFolder, body, beforeStart);
                 }
                 catch (Exception ex)
                 {
@@ -65,14 +56,35 @@ namespace QuickLaunch.Tests
                 }
                 finally
                 {
-                    app.Field<FileSystemWatcher>("fileWatcher")?.Dispose();
-                    app.Field<NotifyIcon>("notifyIcon")?.Dispose();
-                    Environment.CurrentDirectory = previousDirectory;
                     done.Set();
                 }
             });
             Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "The program's thread did not finish.");
             failure?.Throw();
+        }
+
+        private static void RunHere(string settingsFolder, Action<TrayApp> body, Action beforeStart)
+        {
+            string previousDirectory = Environment.CurrentDirectory;
+            var app = new TrayApp(new Program());
+            try
+            {
+                Environment.CurrentDirectory = NewFolder();
+                if (settingsFolder != null)
+                    File.WriteAllText("settings.txt", settingsFolder);
+                if (!(SynchronizationContext.Current is WindowsFormsSynchronizationContext))
+                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                beforeStart?.Invoke();
+                app.Call("Initialize");
+                app.WaitFor(() => app.Texts().FirstOrDefault() == "Ukončit program");
+                body(app);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = previousDirectory;
+                app.Field<FileSystemWatcher>("fileWatcher")?.Dispose();
+                app.Field<NotifyIcon>("notifyIcon")?.Dispose();
+            }
         }
 
         /// <summary>
@@ -86,7 +98,6 @@ namespace QuickLaunch.Tests
             var work = new BlockingCollection<Action>();
             var thread = new Thread(() =>
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 foreach (var action in work.GetConsumingEnumerable())
                     action();
             })
