@@ -15,8 +15,8 @@ using Xunit;
 namespace QuickLaunch.Tests
 {
     /// <summary>
-    /// Starts Program as Main does (a Windows Forms synchronization context, then Initialize) on a
-    /// thread of its own, in a new working folder, and drives its tray menu.
+    /// Starts Program as Main does (a Windows Forms synchronization context, then Initialize) on the
+    /// one thread kept for programs, in a new working folder, and drives its tray menu.
     /// </summary>
     internal sealed class TrayApp
     {
