@@ -53,12 +53,13 @@ namespace QuickLaunch
             {
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 using (Pen pen = new Pen(Color.FromArgb(40, 100, 180), 2f))
+                using (SolidBrush arrowhead = new SolidBrush(Color.FromArgb(40, 100, 180)))
                 {
                     // A 250-degree sweep starting at 40 degrees leaves a gap near the upper right.
                     // The arrowhead sits in that gap, at points 10..14 horizontally and 1..5
                     // vertically.
                     g.DrawArc(pen, 2, 2, 10, 10, 40, 250);
-                    g.FillPolygon(new SolidBrush(Color.FromArgb(40, 100, 180)), new Point[]
+                    g.FillPolygon(arrowhead, new Point[]
                     {
                         new Point(10, 1),
                         new Point(14, 3),
@@ -150,9 +151,9 @@ namespace QuickLaunch
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 using (Pen pen = new Pen(Color.Firebrick, 2f))
                 {
-                    // A 270-degree arc starting at 45 degrees leaves the top quarter open. The
+                    // A 270-degree arc starting at -45 degrees leaves the top quarter open. The
                     // vertical stroke at x = 8 fills that gap to form the power symbol.
-                    g.DrawArc(pen, 3, 3, 10, 10, 45, 270);
+                    g.DrawArc(pen, 3, 3, 10, 10, -45, 270);
                     g.DrawLine(pen, 8, 1.5f, 8, 7);
                 }
             }

@@ -214,6 +214,10 @@ namespace QuickLaunch.Tests
             TrayApp.Run(NewLinksFolder(), app =>
             {
                 var notifyIcon = app.Field<NotifyIcon>("notifyIcon");
+                // The power symbol: its arc is closed on the right and open at the top.
+                var image = (System.Drawing.Bitmap)app.Item("Ukončit program").Image;
+                Assert.NotEqual(0, image.GetPixel(13, 8).A);
+                Assert.Equal(0, image.GetPixel(6, 3).A);
                 app.Field<Control>("uiInvoker").BeginInvoke(new Action(() => app.Click("Ukončit program")));
                 Application.Run();
                 Assert.Null(notifyIcon.Icon);
