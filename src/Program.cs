@@ -14,7 +14,7 @@ namespace QuickLaunch
 {
     internal sealed class Program
     {
-        private const string SettingsFile = "settings.txt";
+        private static readonly string SettingsFile = Path.Combine(AppContext.BaseDirectory, "settings.txt");
         private const int ReloadDebounceMs = 300;
 
         private NotifyIcon notifyIcon;
@@ -758,8 +758,7 @@ namespace QuickLaunch
         }
 
         /// <summary>
-        /// SettingsFile is a relative path, so it resolves against the current working directory
-        /// rather than the executable folder.
+        /// SettingsFile lies in the executable folder, whatever the current working directory is.
         /// </summary>
         private void LoadSettings()
         {

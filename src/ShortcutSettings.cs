@@ -1,14 +1,15 @@
+using System;
 using System.IO;
 
 namespace QuickLaunch
 {
     /// <summary>
     /// The shortcut folder, kept in the same settings.txt as Program uses: the whole file is one
-    /// folder path, resolved against the current working directory.
+    /// folder path, in the executable folder.
     /// </summary>
     internal sealed class ShortcutSettings
     {
-        private const string SettingsFile = "settings.txt";
+        private static readonly string SettingsFile = Path.Combine(AppContext.BaseDirectory, "settings.txt");
 
         public string ShortcutFolder { get; set; } = string.Empty;
 

@@ -149,13 +149,13 @@ namespace QuickLaunch.Tests
             try
             {
                 string settings = null;
-                TrayApp.Run(null, app => settings = File.ReadAllText("settings.txt"),
+                TrayApp.Run(null, app => settings = File.ReadAllText(TrayApp.SettingsFile),
                     () => TrayApp.AnswerDialog(FolderDialog, "OK"));
                 Assert.Equal(desktop, settings);
 
                 TrayApp.Run(null, app =>
                 {
-                    settings = File.ReadAllText("settings.txt");
+                    settings = File.ReadAllText(TrayApp.SettingsFile);
                     Assert.Equal("(složka je prázdná)", app.Texts().Last());
                 }, () => TrayApp.AnswerDialog(FolderDialog, "Cancel"));
                 Assert.Equal(Path.Combine(desktop, "Zástupci"), settings);
@@ -183,7 +183,7 @@ namespace QuickLaunch.Tests
                     TrayApp.AnswerDialog(FolderDialog, "OK");
                     app.Click("Nastavení složky (links)");
 
-                    Assert.Equal(desktop, File.ReadAllText("settings.txt"));
+                    Assert.Equal(desktop, File.ReadAllText(TrayApp.SettingsFile));
                     app.WaitFor(() => app.Texts().Last() == "there");
                     File.WriteAllText(Path.Combine(desktop, "later.txt"), "");
                     app.WaitFor(() => app.Texts().Contains("later"));

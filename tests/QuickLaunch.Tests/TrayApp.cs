@@ -9,14 +9,15 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
-// Program reads settings.txt from the working folder, which is the same for the whole process.
+// Program reads settings.txt from the executable folder, which is the same for the whole process.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace QuickLaunch.Tests
 {
     /// <summary>
     /// Starts Program as Main does (a Windows Forms synchronization context, then Initialize) on the
-    /// one thread kept for programs, in a new working folder, and drives its tray menu.
+    /// one thread kept for programs, in a new working folder away from the executable's, and drives
+    /// its tray menu.
     /// </summary>
     internal sealed class TrayApp
     {
@@ -28,6 +29,9 @@ namespace QuickLaunch.Tests
         }
 
         public Program Program { get; }
+
+        /// <summary>settings.txt beside QuickLaunch.exe.</summary>
+        public static string SettingsFile { get; } = Path.Combine(AppContext.BaseDirectory, "settings.txt");
 
         public ToolStripItemCollection Items => Field<ContextMenuStrip>("contextMenu").Items;
 
@@ -71,7 +75,9 @@ namespace QuickLaunch.Tests
             {
                 Environment.CurrentDirectory = NewFolder();
                 if (settingsFolder != null)
-                    File.WriteAllText("settings.txt", settingsFolder);
+                    File.WriteAllText(SettingsFile, settingsFolder);
+                else
+                    File.Delete(SettingsFile);
                 if (!(SynchronizationContext.Current is WindowsFormsSynchronizationContext))
                     SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 beforeStart?.Invoke();
