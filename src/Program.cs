@@ -91,9 +91,10 @@ namespace QuickLaunch
             {
                 Icon = LoadTrayIcon(),
                 Visible = true,
-                Text = "Quick Launch X",
-                ContextMenuStrip = contextMenu
+                Text = "Quick Launch X"
             };
+            // The menu is not handed to the icon: the icon would show it on a right click by
+            // itself, on top of this handler's own toggle.
             notifyIcon.MouseUp += NotifyIcon_MouseUp;
 
             ConfigureWatcher();
