@@ -30,15 +30,9 @@ namespace QuickLaunch
             {
                 ShowLoading();
                 // With UseShellExecute, Process.Start can return null when the shell hands the
-                // target to an already running process. That case is reported as a failure here.
+                // target to an already running process. That is still a successful launch.
                 using var process = Process.Start(BuildStartInfo(entry));
                 CloseLoading();
-
-                if (process is null)
-                {
-                    errorMessage = "Proces se nepodařilo spustit.";
-                    return false;
-                }
 
                 return true;
             }
@@ -125,7 +119,8 @@ namespace QuickLaunch
 
         private static bool IsUri(string value)
         {
-            return Uri.TryCreate(value, UriKind.Absolute, out var uri) && !string.IsNullOrWhiteSpace(uri.Scheme);
+            // A local path such as C:\app.exe also parses as an absolute (file) URI; it is no URI here.
+            return Uri.TryCreate(value, UriKind.Absolute, out var uri) && !uri.IsFile && !string.IsNullOrWhiteSpace(uri.Scheme);
         }
 
         public void Dispose()

@@ -242,7 +242,8 @@ namespace QuickLaunch
 
         private static bool IsLaunchableUri(string value)
         {
-            return Uri.TryCreate(value, UriKind.Absolute, out var uri) && !string.IsNullOrWhiteSpace(uri.Scheme);
+            // A local path such as C:\app.exe also parses as an absolute (file) URI; it is no URI here.
+            return Uri.TryCreate(value, UriKind.Absolute, out var uri) && !uri.IsFile && !string.IsNullOrWhiteSpace(uri.Scheme);
         }
     }
 }
