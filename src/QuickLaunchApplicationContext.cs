@@ -124,9 +124,10 @@ namespace QuickLaunch
 
         private void ReloadShortcuts()
         {
+            // The flag is cleared first, so a change seen by the watcher during the load stays dirty.
+            _shortcutsDirty = false;
             // ToList materializes the entries, so the cache never re-enumerates the folder lazily.
             _cachedEntries = _shortcutLoader.Load(_settings.ShortcutFolder).ToList();
-            _shortcutsDirty = false;
         }
 
         private void RenderMenu()
@@ -135,7 +136,12 @@ namespace QuickLaunch
             try
             {
                 // Items are recreated on every render. The shortcut images come from new ToBitmap
-                // copies, not from shared cached icons.
+                // copies, not from shared cached icons, so the old ones are disposed.
+                foreach (ToolStripItem item in _menu.Items)
+                {
+                    item.Image?.Dispose();
+                }
+
                 _menu.Items.Clear();
 
                 if (_cachedEntries.Count == 0)
