@@ -191,7 +191,7 @@ namespace QuickLaunch
 
             return kind switch
             {
-                ShortcutKind.ShellLink => IsLaunchableUri(launchTarget) || File.Exists(launchTarget),
+                ShortcutKind.ShellLink => IsLaunchableUri(launchTarget) || File.Exists(launchTarget) || Directory.Exists(launchTarget),
                 ShortcutKind.InternetShortcut => true,
                 _ => File.Exists(launchTarget)
             };
@@ -209,7 +209,7 @@ namespace QuickLaunch
                 return launchTarget;
             }
 
-            return File.Exists(launchTarget)
+            return File.Exists(launchTarget) || Directory.Exists(launchTarget)
                 ? launchTarget
                 : $"Cíl neexistuje: {launchTarget}";
         }
