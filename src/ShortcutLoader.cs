@@ -232,10 +232,10 @@ namespace QuickLaunch
         {
             // The fallback is the first existing path among the target, the launch target and the
             // link itself, or null if none exists.
-            return IconExtractor.GetIconOrDefault(iconLocation, firstExistingPath(targetPath, launchTarget, shortcutPath));
+            return IconExtractor.GetIconOrDefault(iconLocation, FirstExistingPath(targetPath, launchTarget, shortcutPath));
         }
 
-        private static string firstExistingPath(params string[] candidates)
+        private static string FirstExistingPath(params string[] candidates)
         {
             return candidates.FirstOrDefault(candidate => !string.IsNullOrWhiteSpace(candidate) && File.Exists(candidate));
         }
