@@ -548,7 +548,7 @@ namespace QuickLaunch
                     };
                 }
 
-                if (!string.IsNullOrWhiteSpace(rawTarget) && File.Exists(rawTarget))
+                if (File.Exists(rawTarget))
                 {
                     var targetStartInfo = new ProcessStartInfo
                     {
